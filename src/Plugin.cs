@@ -32,7 +32,10 @@ public sealed class Plugin : BaseUnityPlugin
         {
             var settings = new RepairSettings(Config);
             _ = new RepairService(Logger, settings);
+            _harmony.PatchAll(typeof(RepairBatteryValuePatch));
             _harmony.PatchAll(typeof(RepairBatteryBarsPatch));
+            _harmony.PatchAll(typeof(RepairChargingStationPatch));
+            _harmony.PatchAll(typeof(RepairChargeConditionPatch));
             _harmony.PatchAll(typeof(RepairShopStockPatch));
             _harmony.PatchAll(typeof(RepairInventoryIconPatch));
             _harmony.PatchAll(typeof(RepairBatteryRestorePatch));

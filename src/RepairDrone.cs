@@ -62,17 +62,6 @@ internal static class RepairAmount
     internal static float Applied(float before,float after)
         =>!IsFinite(before)||!IsFinite(after)||before<0f||after<=before?0f:after-before;
 }
-[HarmonyPatch(typeof(ItemBattery),"BatteryFullPercentChangeLogic")]
-internal static class RepairBatteryValuePatch
-{
-    static void Prefix(ItemBattery __instance,out float? __state)
-        =>__state=SemiFunc.IsMasterClientOrSingleplayer()&&__instance.GetComponent<RepairDroneController>()
-            ?__instance.batteryLife:null;
-    static void Postfix(ItemBattery __instance,float? __state)
-    {
-        if(__state is float life)__instance.batteryLife=life;
-    }
-}
 [HarmonyPatch]
 internal static class RepairBatteryBarsPatch
 {
@@ -111,49 +100,6 @@ internal static class RepairBatteryBarsPatch
             ?RepairEnergy.DisplayBars(value):Mathf.Round(value);
     static float ChargeLimit(float value,ItemBattery battery)
         =>SemiFunc.IsMasterClientOrSingleplayer()&&battery.GetComponent<RepairDroneController>()?100f:value;
-}
-// Vanilla chargers read the stored bar integer, so remain charge-eligible while under 100%.
-[HarmonyPatch]
-internal static class RepairChargingStationPatch
-{
-    static readonly AccessTools.FieldRef<ItemBattery,int> ReadBars=AccessTools.FieldRefAccess<ItemBattery,int>("batteryLifeInt");
-
-    static IEnumerable<System.Reflection.MethodBase> TargetMethods(){
-        yield return AccessTools.DeclaredMethod(typeof(ChargingStation),"UpdateItemsInRange");
-        yield return AccessTools.DeclaredMethod(typeof(ChargingStation),"ChargeAreaCheck");
-    }
-    // Both station paths read the battery's stored bar count.
-    static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions)
-    {
-        var field=AccessTools.Field(typeof(ItemBattery),"batteryLifeInt");
-        var replacement=AccessTools.Method(typeof(RepairChargingStationPatch),nameof(ChargeBars));
-        var replacements=0;
-        foreach(var instruction in instructions)
-        {
-            if(instruction.LoadsField(field))
-            {
-                instruction.opcode=OpCodes.Call;
-                instruction.operand=replacement;
-                replacements++;
-            }
-            yield return instruction;
-        }
-        if(replacements==0)throw new MissingFieldException("No charging station battery comparisons were found.");
-    }
-    static int ChargeBars(ItemBattery battery)
-        =>SemiFunc.IsMasterClientOrSingleplayer()&&battery.GetComponent<RepairDroneController>()
-            // Report one bar less than full while below 100% so the charger accepts it.
-            ?RepairEnergy.NeedsCharge(battery.batteryLife)?battery.batteryBars-1:battery.batteryBars
-            :ReadBars(battery);
-}
-[HarmonyPatch(typeof(SemiFunc),nameof(SemiFunc.BatteryChargeCondition))]
-internal static class RepairChargeConditionPatch
-{
-    static void Postfix(ItemBattery battery,ref bool __result)
-    {
-        if(battery&&SemiFunc.IsMasterClientOrSingleplayer()&&battery.GetComponent<RepairDroneController>())
-            __result=!battery.isUnchargable&&RepairEnergy.NeedsCharge(battery.batteryLife);
-    }
 }
 internal static class RepairBatterySave
 {
@@ -289,7 +235,6 @@ internal sealed class RepairEnergy
     // Rounds partial bars up so a small positive remainder still shows a bar; whole values stay unchanged.
     internal static float DisplayBars(float scaledBars)
         =>RepairAmount.IsFinite(scaledBars)?(float)Math.Ceiling(Math.Max(0f,scaledBars-1e-6f)):0f;
-    internal static bool NeedsCharge(float percent)=>RepairAmount.IsFinite(percent)&&percent>=0f&&percent<100f;
 }
 internal sealed class RepairInventoryIcon:MonoBehaviour
 {

@@ -48,4 +48,6 @@ internal sealed class RepairEnergy
         // bars rather than 4, and the clamp makes any positive charge show at least one bar.
         return System.Math.Clamp((int)System.Math.Ceiling(System.Math.Min(percent, 100f) / (100f / batteryBars) - 0.000001f), 1, batteryBars);
     }
+
+    internal static bool NeedsCharge(float percent) => RepairAmount.IsFinite(percent) && percent >= 0f && percent < 100f;
 }
