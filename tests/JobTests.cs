@@ -100,6 +100,7 @@ public class JobTests
         var name = drone.GetComponent<ItemAttributes>().instanceName;
         drone.GetComponent<ItemBattery>().batteryLife = 83.333336f;
         Engine.RunFrame(0.1f);
+        Assert.Equal(83.333336f, Host.Record(name));
         var file = Path.GetTempFileName();
         StatsManager.instance.SaveGame(file);
         Host.NewLevel();
