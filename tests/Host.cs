@@ -23,6 +23,7 @@ internal static class Host
     internal static readonly string FailedLog;
     internal static readonly bool PatchedAfterFailure;
     internal static readonly string StartLog;
+    internal static readonly string SaveFile = Path.Combine(Path.GetTempPath(), "RepairDrone.tests.sav");
 
     static Host()
     {

@@ -1,7 +1,6 @@
 /*
  * One test a job of the plugin, through the plugin as the loader started it.
  */
-using System.IO;
 using System.Linq;
 using HarmonyLib;
 using RepairDrone;
@@ -101,10 +100,9 @@ public class JobTests
         drone.GetComponent<ItemBattery>().batteryLife = 83.333336f;
         Engine.RunFrame(0.1f);
         Assert.Equal(83.333336f, Host.Record(name));
-        var file = Path.GetTempFileName();
-        StatsManager.instance.SaveGame(file);
+        StatsManager.instance.SaveGame(Host.SaveFile);
         Host.NewLevel();
-        StatsManager.instance.LoadGame(file);
+        StatsManager.instance.LoadGame(Host.SaveFile);
         var battery = Host.Drone(name).GetComponent<ItemBattery>();
         Assert.Equal(83.333336f, battery.batteryLife);
         Assert.Equal((5, 5), (battery.batteryLifeInt, battery.BatteryBarsGet()));

@@ -4,7 +4,6 @@
  */
 using System;
 using System.Collections.Generic;
-using System.IO;
 using RepairDrone;
 using UnityEngine;
 using Xunit;
@@ -183,7 +182,7 @@ public class RuleTests
         var drone = Host.Drone();
         drone.SetActive(false);
         drone.GetComponent<ItemBattery>().batteryLife = 50f;
-        StatsManager.instance.SaveGame(Path.GetTempFileName());
+        StatsManager.instance.SaveGame(Host.SaveFile);
         Assert.Equal(50f, Host.Record(drone.GetComponent<ItemAttributes>().instanceName));
     }
 
