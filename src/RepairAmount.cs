@@ -13,9 +13,9 @@ internal static class RepairAmount
         if (!IsFinite(current) || !IsFinite(original) || !IsFinite(budget) || current < 0f || original <= current || budget <= 0f)
             return 0f;
         // The gap is computed in double. With current 700 and original 1000.4 the gap is 300.4,
-        // which fits a 500 budget and rounds up to 301. A 250.7 budget is floored to 250 instead.
+        // which rounds up to 301 and fits a 500 budget. A 250.7 or 300.7 budget is floored instead.
         var missing = (double)original - current;
-        return missing <= budget
+        return System.Math.Ceiling(missing) <= budget
             ? (float)System.Math.Ceiling(missing)
             : (float)System.Math.Floor((double)budget);
     }

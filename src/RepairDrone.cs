@@ -49,7 +49,7 @@ public sealed class Plugin : BaseUnityPlugin
     private void OnDestroy() => _harmony.UnpatchSelf();
 }
 // Safely limits the quantity restored by one battery pulse.
-// A deficit within the budget is rounded up; otherwise the budget is rounded down.
+// A deficit whose round-up fits the budget is rounded up; otherwise the budget is rounded down.
 internal static class RepairAmount
 {
     internal static bool IsFinite(float value)=>!float.IsNaN(value)&&!float.IsInfinity(value);
@@ -57,7 +57,7 @@ internal static class RepairAmount
     {
         if(!IsFinite(current)||!IsFinite(original)||!IsFinite(budget)||current<0f||original<=current||budget<=0f)return 0f;
         var deficit=(double)original-current;
-        return deficit<=budget?(float)Math.Ceiling(deficit):(float)Math.Floor(budget);
+        return Math.Ceiling(deficit)<=budget?(float)Math.Ceiling(deficit):(float)Math.Floor(budget);
     }
     internal static float Applied(float before,float after)
         =>!IsFinite(before)||!IsFinite(after)||before<0f||after<=before?0f:after-before;

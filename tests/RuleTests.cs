@@ -14,6 +14,7 @@ public class RuleTests
     [Theory]
     [InlineData(700f, 1000.4f, 500f, 301f)]
     [InlineData(0f, 1000f, 250.7f, 250f)]
+    [InlineData(700f, 1000.4f, 300.7f, 300f)]
     [InlineData(1000f, 1000f, 500f, 0f)]
     [InlineData(float.NaN, 1000f, 500f, 0f)]
     public void RequestRoundsAGapWithinTheBudgetUpAndFloorsTheBudget(float current, float original, float budget, float expected) =>
