@@ -28,12 +28,12 @@ internal sealed class RepairInventoryIcon : MonoBehaviour
     {
         if (attributes.icon)
             yield break;
-        var drone = GetComponentInChildren<SemiIconMaker>(true);
-        if (!drone)
+        var iconMaker = GetComponentInChildren<SemiIconMaker>(true);
+        if (!iconMaker)
             yield break;
         try
         {
-            _ = CaptureIcon.Invoke(attributes, new object?[] { drone, null, false });
+            _ = CaptureIcon.Invoke(attributes, new object?[] { iconMaker, null, false });
             if (!attributes.icon)
             {
                 RepairService.Instance?.Log.LogError("Repair Drone inventory icon rendering failed.");
@@ -46,8 +46,8 @@ internal sealed class RepairInventoryIcon : MonoBehaviour
         {
             // This also runs after the failure exit above, so the icon maker never stays active on
             // the item.
-            if (drone)
-                drone.gameObject.SetActive(false);
+            if (iconMaker)
+                iconMaker.gameObject.SetActive(false);
         }
     }
 }
