@@ -17,7 +17,7 @@ internal static class RepairAmount
         var missing = (double)original - current;
         return System.Math.Ceiling(missing) <= budget
             ? (float)System.Math.Ceiling(missing)
-            : (float)System.Math.Floor((double)budget);
+            : (float)System.Math.Floor(budget);
     }
 
     internal static float Applied(float before, float after) =>

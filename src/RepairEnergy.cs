@@ -15,7 +15,7 @@ internal sealed class RepairEnergy
         // its float rounding every frame.
         if (batteryPercent == _published)
             return;
-        Percent = RepairAmount.IsFinite(batteryPercent) ? System.Math.Clamp((double)batteryPercent, 0.0, 100.0) : 0.0;
+        Percent = RepairAmount.IsFinite(batteryPercent) ? System.Math.Clamp(batteryPercent, 0.0, 100.0) : 0.0;
         _published = (float)Percent;
     }
 
