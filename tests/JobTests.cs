@@ -1,5 +1,5 @@
 /*
- * One test a job of the plugin, through the plugin as the loader started it.
+ * One test for each thing the plugin does, run through the plugin as the loader started it.
  */
 using System.Linq;
 using HarmonyLib;
